@@ -161,6 +161,8 @@ namespace TallyStandIn
             string guid = VoucherGuid(stored);
             XmlElement existing = guid.Length == 0 ? null : items.Find(item => Is(item.Name, "VOUCHER") && Is(VoucherGuid(item), guid));
             if (existing != null) SetChild(stored, "MASTERID", ChildText(existing, "MASTERID"));
+            else if (ChildText(stored, "VOUCHERNUMBER").Trim().Length == 0) // numbered automatically, one series per voucher type
+                SetChild(stored, "VOUCHERNUMBER", (items.FindAll(item => Is(item.Name, "VOUCHER") && Is(VoucherTypeName(item), VoucherTypeName(stored))).Count + 1).ToString(CultureInfo.InvariantCulture));
             Store("VOUCHER", null, stored, existing);
             return existing != null;
         }
