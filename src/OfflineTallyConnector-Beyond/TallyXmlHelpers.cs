@@ -154,7 +154,7 @@ namespace OfflineTallyConnector
                     string ledger = NormalizeIntercompanyMasterName(field.InnerText);
                     IntercompanyInvolvedLedger target = (input.ledgerMappings ?? new List<IntercompanyInvolvedLedger>()).Find(delegate (IntercompanyInvolvedLedger item)
                     {
-                        return item != null && string.Equals(item.sourceVoucherType, sourceType, StringComparison.OrdinalIgnoreCase)
+                        return item != null && string.Equals((item.sourceVoucherType ?? string.Empty).Trim(), sourceType, StringComparison.OrdinalIgnoreCase)
                             && string.Equals(NormalizeIntercompanyMasterName(item.sourceLedger), ledger, StringComparison.OrdinalIgnoreCase)
                             && !string.IsNullOrWhiteSpace(item.targetLedger);
                     });
