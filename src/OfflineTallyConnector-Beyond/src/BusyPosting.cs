@@ -202,8 +202,7 @@ namespace OfflineTallyConnector
             {
                 var spec = specs[index];
                 UpdateBusyPosting(posting, "checking_masters", 12 + index * 30 / specs.Count, "Reading existing " + spec[2].ToLowerInvariant() + " from " + company + ".");
-                var response = TallyClient.Send(TallyXml.BusyMasterListRequest(company, spec[1], "BeyondTallyBusyExisting" + spec[0]), port, 120000);
-                existing[spec[0]] = new HashSet<string>(TallyXml.ParseNames(response, spec[0]), StringComparer.OrdinalIgnoreCase);
+                RefreshBusyMasterType(company, port, spec[0], spec[1], existing);
             }
             return existing;
         }
