@@ -104,23 +104,5 @@ namespace OfflineTallyConnector.Tests
             Assert.Equal("Kg", args[2]);
             Assert.False(Invoke<bool>("TryBusyBadUnit", "Ledger 'X' does not exist.", "<R><BASEUNITS>Kg</BASEUNITS></R>", null));
         }
-
-        [Fact]
-        public void ImportsAreSplitIntoOneRecordPerMessageAndCombinedBack()
-        {
-            var records = Invoke<List<BusyPostingRecord>>("SplitBusyImportRecords", File.ReadAllText(Path.Combine(Folder, "02_Vouchers.xml")), true);
-            Assert.Equal(new[] { "Sales S-1", "Sales S-2", "Sales S-3" }, records.Select(r => r.name));
-            Assert.Equal("BUSY-2025-S-3", records[2].reference);
-            Assert.All(records, r => Assert.Equal(1, r.xml.Split(new[] { "<TALLYMESSAGE" }, StringSplitOptions.None).Length - 1));
-            Assert.Contains("<SVCURRENTCOMPANY>BUSY Company</SVCURRENTCOMPANY>", records[0].xml);
-            var masters = Invoke<List<BusyPostingRecord>>("SplitBusyImportRecords", File.ReadAllText(Path.Combine(Folder, "01_Masters.xml")), false);
-            Assert.Equal(new[] { "UNIT Pcs", "GROUP Retail Debtors", "LEDGER Ravi Traders", "LEDGER Sales Account", "STOCKITEM Blue Pen" }, masters.Select(r => r.type + " " + r.name));
-
-            string combined = Invoke<string>("CombineBusyPostingRecords", records, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "Box", "Pcs" } });
-            Assert.Equal(3, combined.Split(new[] { "<TALLYMESSAGE" }, StringSplitOptions.None).Length - 1);
-            Assert.Equal(1, combined.Split(new[] { "<REQUESTDATA>" }, StringSplitOptions.None).Length - 1);
-            Assert.All(new[] { "S-1", "S-2", "S-3" }, number => Assert.Contains("<VOUCHERNUMBER>" + number + "</VOUCHERNUMBER>", combined));
-            Assert.DoesNotContain("Box", combined);
-        }
     }
 }

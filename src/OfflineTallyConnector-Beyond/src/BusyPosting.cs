@@ -195,8 +195,10 @@ namespace OfflineTallyConnector
         static Dictionary<string, HashSet<string>> ReadBusyExistingMasters(string company, int port, BusyPostingJob posting, string mastersXml)
         {
             var kinds = new HashSet<string>(new[] { "UNIT", "LEDGER", "STOCKITEM", "GODOWN", "VOUCHERTYPE" }, StringComparer.OrdinalIgnoreCase);
-            foreach (var master in BusyMasterNodes(LoadBusyXml(mastersXml))) kinds.Add(master.LocalName);
-            var specs = BusyMasterSpecs().Where(spec => kinds.Contains(spec[0])).ToList();
+            foreach (var record in SplitBusyMasterRecords(mastersXml, company)) kinds.Add(record.type);
+            var specs = new List<string[]>();
+            foreach (var spec in BusyMasterSpecs())
+                if (kinds.Contains(spec[0])) specs.Add(spec);
             var existing = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
             for (var index = 0; index < specs.Count; index++)
             {
@@ -207,41 +209,34 @@ namespace OfflineTallyConnector
             return existing;
         }
 
-        static BusyMasterPlan BuildBusyMissingMasterPlan(string mastersXml, string company, Dictionary<string, HashSet<string>> existing)
+        static List<BusyPostingRecord> SplitBusyMasterRecords(string mastersXml, string company)
         {
             var document = LoadBusyXml(mastersXml);
             SetBusyCompany(document, company);
-            var requestData = document.SelectSingleNode("//*[local-name()='REQUESTDATA']");
-            if (requestData == null) throw new InvalidDataException("The converted BUSY masters file has no REQUESTDATA. Convert the BUSY data again.");
-            var masters = BusyMasterNodes(document);
-            foreach (var message in document.SelectNodes("//*[local-name()='TALLYMESSAGE']").Cast<XmlNode>().ToList()) message.ParentNode.RemoveChild(message);
+            return SplitBusyImportRecords(document.OuterXml, false);
+        }
+
+        static BusyMasterPlan BuildBusyMissingMasterPlan(string mastersXml, string company, Dictionary<string, HashSet<string>> existing)
+        {
+            var records = SplitBusyMasterRecords(mastersXml, company);
             var plan = new BusyMasterPlan();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var spec in BusyMasterSpecs())
             {
                 HashSet<string> names;
                 existing.TryGetValue(spec[0], out names);
-                var batches = new List<List<XmlNode>>();
-                var size = 0;
-                foreach (var master in masters)
+                var missing = new List<BusyPostingRecord>();
+                foreach (var record in records)
                 {
-                    var name = BusyMasterName(master);
-                    if (!string.Equals(master.LocalName, spec[0], StringComparison.OrdinalIgnoreCase) || name.Length == 0 || !seen.Add(spec[0] + "\n" + name)) continue;
+                    if (record.type != spec[0] || record.name.Length == 0 || !seen.Add(spec[0] + "\n" + record.name)) continue;
                     plan.sourceTotal++;
-                    if (names != null && names.Contains(name)) { plan.existingTotal++; continue; }
-                    plan.missing.Add(new BusyMasterIdentity { type = spec[0], name = name });
-                    var length = master.ParentNode.OuterXml.Length;
-                    if (batches.Count == 0 || batches[batches.Count - 1].Count >= 100 || size + length > 750000) { batches.Add(new List<XmlNode>()); size = 0; }
-                    batches[batches.Count - 1].Add(master.ParentNode);
-                    size += length;
+                    if (names != null && names.Contains(record.name)) { plan.existingTotal++; continue; }
+                    plan.missing.Add(new BusyMasterIdentity { type = spec[0], name = record.name });
+                    missing.Add(record);
                 }
-                if (batches.Count > 0) plan.missingByType[spec[0]] = batches.Sum(batch => batch.Count);
-                foreach (var messages in batches)
-                {
-                    foreach (var message in messages) requestData.AppendChild(message);
-                    plan.batches.Add(new BusyMasterBatch { type = spec[0], tallyType = spec[1], label = spec[2], count = messages.Count, xml = document.OuterXml });
-                    foreach (var message in messages) requestData.RemoveChild(message);
-                }
+                if (missing.Count > 0) plan.missingByType[spec[0]] = missing.Count;
+                foreach (var batch in BuildBusyPostingBatches(missing, 100, 750000))
+                    plan.batches.Add(new BusyMasterBatch { type = spec[0], tallyType = spec[1], label = spec[2], count = batch.Count, xml = CombineBusyPostingRecords(batch, null) });
             }
             plan.missingTotal = plan.missing.Count;
             return plan;
@@ -312,17 +307,6 @@ namespace OfflineTallyConnector
             document.XmlResolver = null;
             document.LoadXml(xml);
             return document;
-        }
-
-        static List<XmlNode> BusyMasterNodes(XmlDocument document)
-        {
-            var masters = new List<XmlNode>();
-            foreach (XmlNode message in document.SelectNodes("//*[local-name()='TALLYMESSAGE']"))
-            {
-                var master = BusyDirectMasterNode(message);
-                if (master != null) masters.Add(master);
-            }
-            return masters;
         }
 
         static void SetBusyCompany(XmlDocument document, string company)
