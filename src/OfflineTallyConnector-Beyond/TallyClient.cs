@@ -48,18 +48,18 @@ namespace OfflineTallyConnector
 
     internal static class TallyOdbcClient
     {
-        // Tally answers SQL over its ODBC interface on the same port as its XML requests.
+        // Tally answers SQL over its ODBC interface on the same port as its XML requests, as an export of the report "ODBC Report".
         public static List<string> QueryNames(int port, string table)
         {
             string statement = "SELECT $Name FROM " + Regex.Replace(table ?? string.Empty, "[^A-Za-z0-9]", string.Empty);
-            string xml = "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Execute</TALLYREQUEST><TYPE>Data</TYPE><ID>ODBC Data</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT></STATICVARIABLES></DESC><DATA><SQLREQUEST TYPE=\"General\" METHOD=\"SQLExecute\">"
-                + TallyXml.X(statement) + "</SQLREQUEST></DATA></BODY></ENVELOPE>";
+            string xml = "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export Data</TALLYREQUEST></HEADER><BODY><EXPORTDATA><REQUESTDESC><REPORTNAME>ODBC Report</REPORTNAME><SQLREQUEST TYPE=\"General\" METHOD=\"SQLExecute\">"
+                + TallyXml.X(statement) + "</SQLREQUEST><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT></STATICVARIABLES></REQUESTDESC></EXPORTDATA></BODY></ENVELOPE>";
             var names = new List<string>();
             var doc = new XmlDocument();
             doc.XmlResolver = null;
             try { doc.LoadXml(TallyClient.Send(xml, port, 30000)); }
             catch (XmlException) { return names; }
-            foreach (XmlNode row in doc.SelectNodes("//*[local-name()='ROW']"))
+            foreach (XmlNode row in doc.SelectNodes("//*[local-name()='RESULTDATA']/*[local-name()='ROW']"))
             {
                 XmlNode column = row.SelectSingleNode("./*");
                 string name = column == null ? string.Empty : column.InnerText.Trim();

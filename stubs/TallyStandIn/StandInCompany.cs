@@ -63,14 +63,6 @@ namespace TallyStandIn
             return masters.TryGetValue(kind + "|" + (masterName ?? string.Empty).Trim(), out master) ? master : null;
         }
 
-        public List<string> Names(string kind)
-        {
-            var names = new List<string>();
-            foreach (XmlElement item in items)
-                if (string.Equals(item.Name, kind, StringComparison.OrdinalIgnoreCase)) names.Add(MasterName(item));
-            return names;
-        }
-
         private void Store(string kind, string masterName, XmlElement stored, XmlElement existing)
         {
             if (existing != null) items[items.IndexOf(existing)] = stored;

@@ -112,11 +112,11 @@ namespace TallyStandIn
             {
                 lock (storeLock)
                 {
-                    XmlElement sql = First(request, "SQLREQUEST");
-                    if (sql != null) return SqlReply(sql.InnerText);
                     XmlElement header = First(request, "HEADER");
                     string kind = header == null ? string.Empty : StandInCompany.ChildText(header, "TALLYREQUEST").Trim();
                     string type = header == null ? string.Empty : StandInCompany.ChildText(header, "TYPE").Trim();
+                    var sql = request.SelectSingleNode("/ENVELOPE/BODY/EXPORTDATA/REQUESTDESC[normalize-space(REPORTNAME)='ODBC Report']/SQLREQUEST") as XmlElement;
+                    if ((Is(kind, "Export Data") || Is(kind, "Export")) && sql != null) return SqlReply(sql.InnerText);
                     if (Is(kind, "Export") && Is(type, "Collection")) return ExportReply(request);
                     if (Is(kind, "Import Data") || Is(kind, "Import")) return ImportReply(request);
                     return "<RESPONSE>Unknown Request</RESPONSE>";
@@ -236,18 +236,14 @@ namespace TallyStandIn
             return reply.Append("</DATA></BODY></ENVELOPE>").ToString();
         }
 
+        // The ODBC Report: the column descriptions, then one ROW per company.
         private string SqlReply(string statement)
         {
-            Match match = Regex.Match(statement ?? string.Empty, @"^\s*SELECT\s+\$Name\s+FROM\s+([A-Za-z]+)\s*;?\s*$", RegexOptions.IgnoreCase);
-            if (!match.Success) throw new InvalidDataException("The Tally stand-in only answers SELECT $Name FROM <table>, not: " + (statement ?? string.Empty).Trim());
-            string table = match.Groups[1].Value;
-            var names = new List<string>();
-            if (Is(table, "Company")) companyList.ForEach(company => names.Add(company.name));
-            else if (!StandInCompany.MasterLabels.ContainsKey(table.ToUpperInvariant())) throw new InvalidDataException("Unknown table '" + table + "'.");
-            else if (companyList.Count > 0) names = companyList[0].Names(table.ToUpperInvariant());
-            var reply = new StringBuilder("<ENVELOPE><HEADER><VERSION>1</VERSION><STATUS>1</STATUS></HEADER><BODY><DATA><RESULT>");
-            foreach (string name in names) reply.Append("<ROW><COL>").Append(X(name)).Append("</COL></ROW>");
-            return reply.Append("</RESULT></DATA></BODY></ENVELOPE>").ToString();
+            if (!Regex.IsMatch(statement ?? string.Empty, @"^\s*SELECT\s+\$Name\s+FROM\s+Company\s*;?\s*$", RegexOptions.IgnoreCase))
+                throw new InvalidDataException("The Tally stand-in only answers SELECT $Name FROM Company, not: " + (statement ?? string.Empty).Trim());
+            var reply = new StringBuilder("<ENVELOPE><RESULTDESC><ROWDESC><COL><NAME>$Name</NAME><TYPE>String</TYPE></COL></ROWDESC></RESULTDESC><RESULTDATA>");
+            companyList.ForEach(company => reply.Append("<ROW><COL>").Append(X(company.name)).Append("</COL></ROW>"));
+            return reply.Append("</RESULTDATA></ENVELOPE>").ToString();
         }
 
         private static string ErrorReply(string message)
