@@ -209,13 +209,15 @@ namespace TallyStandIn
             if (!string.IsNullOrWhiteSpace(masterName)) Need(what, kind, masterName.Trim());
         }
 
-        /// <summary>Inward less outward quantity of every stock item over all stored vouchers.</summary>
+        /// <summary>Inward less outward quantity of every stock item over the stored vouchers that post to stock.</summary>
         public Dictionary<string, decimal> StockMovements()
         {
             var movements = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             foreach (XmlElement voucher in items)
             {
-                if (!Is(voucher.Name, "VOUCHER")) continue;
+                if (!Is(voucher.Name, "VOUCHER") || Is(ChildText(voucher, "ISOPTIONAL"), "Yes") || Is(ChildText(voucher, "ISCANCELLED"), "Yes")) continue;
+                string voucherClass = VoucherClass(VoucherTypeName(voucher));
+                if (Is(voucherClass, "Purchase Order") || Is(voucherClass, "Sales Order") || Is(voucherClass, "Memorandum")) continue;
                 foreach (XmlElement entry in Children(voucher, "ALLINVENTORYENTRIES.LIST", "INVENTORYENTRIES.LIST"))
                 {
                     string item = ChildText(entry, "STOCKITEMNAME").Trim(), quantityText = ChildText(entry, "ACTUALQTY");
