@@ -395,12 +395,13 @@ namespace OfflineTallyConnector
 
         private static string GstPostingVoucherType(GstPostRequest input, GstDocument document)
         {
+            bool isSales = string.Equals((document.transactionNature ?? string.Empty).Trim(), "sales", StringComparison.OrdinalIgnoreCase);
             bool isDebitNote = (document.section ?? string.Empty)
                 .StartsWith("CDN", StringComparison.OrdinalIgnoreCase)
-                && (document.noteType ?? string.Empty).StartsWith("C", StringComparison.OrdinalIgnoreCase);
+                && (document.noteType ?? string.Empty).StartsWith(isSales ? "D" : "C", StringComparison.OrdinalIgnoreCase);
             bool isCreditNote = (document.section ?? string.Empty)
                 .StartsWith("CDN", StringComparison.OrdinalIgnoreCase)
-                && (document.noteType ?? string.Empty).StartsWith("D", StringComparison.OrdinalIgnoreCase);
+                && (document.noteType ?? string.Empty).StartsWith(isSales ? "C" : "D", StringComparison.OrdinalIgnoreCase);
             string explicitType = string.IsNullOrWhiteSpace(document.voucherType)
                 ? null : document.voucherType.Trim();
             string fallback = isDebitNote ? input.debitNoteVoucherType

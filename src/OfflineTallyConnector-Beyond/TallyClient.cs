@@ -58,7 +58,7 @@ namespace OfflineTallyConnector
             var doc = new XmlDocument();
             doc.XmlResolver = null;
             try { doc.LoadXml(TallyClient.Send(xml, port, 30000)); }
-            catch (XmlException) { return names; }
+            catch (XmlException ex) { throw new InvalidDataException("Tally's answer to " + statement + " could not be read: " + ex.Message); }
             foreach (XmlNode row in doc.SelectNodes("//*[local-name()='RESULTDATA']/*[local-name()='ROW']"))
             {
                 XmlNode column = row.SelectSingleNode("./*");

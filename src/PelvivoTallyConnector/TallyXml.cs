@@ -27,8 +27,9 @@ namespace OfflineTallyConnector
 
                 var isCreditNote = (d.section ?? string.Empty).StartsWith("CDN", StringComparison.OrdinalIgnoreCase) && (d.noteType ?? string.Empty).StartsWith("C", StringComparison.OrdinalIgnoreCase);
                 var isDebitNote = (d.section ?? string.Empty).StartsWith("CDN", StringComparison.OrdinalIgnoreCase) && (d.noteType ?? string.Empty).StartsWith("D", StringComparison.OrdinalIgnoreCase);
-                var voucherType = !string.IsNullOrWhiteSpace(d.voucherType) ? d.voucherType : isCreditNote ? input.debitNoteVoucherType : isDebitNote ? input.creditNoteVoucherType : input.purchaseVoucherType;
-                if (string.IsNullOrWhiteSpace(voucherType)) voucherType = isCreditNote ? "Debit Note" : isDebitNote ? "Credit Note" : "Purchase";
+                var isSalesNote = string.Equals((d.transactionNature ?? string.Empty).Trim(), "sales", StringComparison.OrdinalIgnoreCase);
+                var voucherType = !string.IsNullOrWhiteSpace(d.voucherType) ? d.voucherType : isCreditNote ? (isSalesNote ? input.creditNoteVoucherType : input.debitNoteVoucherType) : isDebitNote ? (isSalesNote ? input.debitNoteVoucherType : input.creditNoteVoucherType) : input.purchaseVoucherType;
+                if (string.IsNullOrWhiteSpace(voucherType)) voucherType = isCreditNote ? (isSalesNote ? "Credit Note" : "Debit Note") : isDebitNote ? (isSalesNote ? "Debit Note" : "Credit Note") : "Purchase";
                 var natureLower = string.IsNullOrWhiteSpace(d.transactionNature) ? "purchase" : d.transactionNature.Trim().ToLowerInvariant();
                 var isSalesVoucher = natureLower == "sales";
                 var isVoucherPlan = (natureLower == "receipt" || natureLower == "payment") && d.accountLines != null && d.accountLines.Count > 0;
@@ -199,7 +200,7 @@ namespace OfflineTallyConnector
             entry.Append("<RATE>").Append(rate).Append("</RATE><AMOUNT>").Append(amountText).Append("</AMOUNT><ACTUALQTY>").Append(actual).Append("</ACTUALQTY><BILLEDQTY>").Append(billed).Append("</BILLEDQTY>");
             if (!string.IsNullOrWhiteSpace(item.godown) || !string.IsNullOrWhiteSpace(item.batchName)) {
                 entry.Append("<BATCHALLOCATIONS.LIST><GODOWNNAME>").Append(X(string.IsNullOrWhiteSpace(item.godown) ? "Main Location" : item.godown)).Append("</GODOWNNAME><BATCHNAME>").Append(X(string.IsNullOrWhiteSpace(item.batchName) ? "Primary Batch" : item.batchName)).Append("</BATCHNAME>");
-                entry.Append("<AMOUNT>").Append(amountText).Append("</AMOUNT><ACTUALQTY>").Append(billed).Append("</ACTUALQTY><BILLEDQTY>").Append(billed).Append("</BILLEDQTY></BATCHALLOCATIONS.LIST>");
+                entry.Append("<AMOUNT>").Append(amountText).Append("</AMOUNT><ACTUALQTY>").Append(actual).Append("</ACTUALQTY><BILLEDQTY>").Append(billed).Append("</BILLEDQTY></BATCHALLOCATIONS.LIST>");
             }
             entry.Append("<ACCOUNTINGALLOCATIONS.LIST><LEDGERNAME>").Append(X(purchaseLedger)).Append("</LEDGERNAME><ISDEEMEDPOSITIVE>").Append(deemed).Append("</ISDEEMEDPOSITIVE><AMOUNT>").Append(amountText).Append("</AMOUNT></ACCOUNTINGALLOCATIONS.LIST></ALLINVENTORYENTRIES.LIST>");
             return entry.ToString();

@@ -60,6 +60,11 @@ namespace OfflineTallyConnector.Tests
 
                 h.Call("/gst/post", new { company = Company, tallyPort = h.TallyPort, documents = new object[0] });
                 Assert.Equal(400, h.LastStatus);
+
+                h.Import(Company, Harness.Ledger("Sales 18%", "Sales Accounts") + Harness.Ledger("CGST 9%", "Duties &amp; Taxes") + Harness.Ledger("SGST 9%", "Duties &amp; Taxes"));
+                dynamic note = Post(h, new { company = Company, tallyPort = h.TallyPort, documents = new[] { new { date = "2025-04-20", number = "CN-1", section = "CDNR", noteType = "C", transactionNature = "sales", gstin = "27CCCCC2222C1Z5", taxable = 100m, cgst = 9m, sgst = 9m } } });
+                Assert.Equal(1, note["created"]);
+                Assert.Contains("<VOUCHERTYPENAME>Credit Note</VOUCHERTYPENAME>", h.Export(Company, "Voucher"));
             }
         }
 

@@ -38,6 +38,9 @@ namespace OfflineTallyConnector.Tests
             Assert.Equal(800m, alpha.amount);
             Assert.Equal("Sundry Debtors", alpha.partyType);
             Assert.True(Assert.Single(rows, r => r.partyName == "Beta").isZero);
+
+            rows = TallyXml.BuildFifoOutstandingRows(ledgers, groups, vouchers, "2025/04/01", "All", new List<string> { "Sales", "Receipt" });
+            Assert.Equal("S-1", Assert.Single(rows, r => r.partyName == "Alpha").billNumber);
         }
 
         [Fact]

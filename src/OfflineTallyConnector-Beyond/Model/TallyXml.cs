@@ -62,7 +62,7 @@ namespace OfflineTallyConnector
                     allowedVoucherTypes.Add(item);
 
             DateTime fallbackDate;
-            if (!TryParseDate(fromDate, out fallbackDate)) fallbackDate = DateTime.Today;
+            if (!TryParseDate(fromDate, out fallbackDate)) fallbackDate = DateTime.MinValue;
             var openItems = new Dictionary<string, List<FifoWorkingItem>>(StringComparer.OrdinalIgnoreCase);
             foreach (var party in ledgers.Values)
             {
