@@ -105,6 +105,7 @@ namespace OfflineTallyConnector.Tests
             {
                 h.Import(Company, Harness.Voucher("Sales", "20250401", "S-1", "Alpha Traders", -1000, "Sales 18%", 1000)
                     + Harness.Voucher("Sales", "20250405", "S-2", "Alpha Traders", -500, "Sales 18%", 500)
+                    + Harness.Voucher("Sales Order", "20250402", "O-1", "Alpha Traders", -700, "Sales 18%", 700)
                     + Harness.Voucher("Receipt", "20250410", "R-1", "Alpha Traders", 1200, "Cash", -1200)
                     + Harness.Voucher("Payment", "20250411", "Y-1", "Beta Supplies", -50, "Cash", 50));
                 dynamic[] rows = h.Call("/fifo", new { company = Company, fromDate = "20250401", toDate = "20260331", partyType = "Sundry Debtors", tallyPort = h.TallyPort });

@@ -184,6 +184,7 @@ namespace OfflineTallyConnector
         private static string FifoVoucherType(string value)
         {
             var text = System.Text.RegularExpressions.Regex.Replace(value ?? string.Empty, @"\s+", " ").Trim();
+            if (System.Text.RegularExpressions.Regex.IsMatch(text, @"\b(Order|Receipt Note)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return string.Empty;
             if (text.IndexOf("Credit Note", StringComparison.OrdinalIgnoreCase) >= 0) return "Credit Note";
             if (text.IndexOf("Debit Note", StringComparison.OrdinalIgnoreCase) >= 0) return "Debit Note";
             if (text.IndexOf("Receipt", StringComparison.OrdinalIgnoreCase) >= 0) return "Receipt";
