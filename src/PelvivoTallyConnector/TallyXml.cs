@@ -27,11 +27,10 @@ namespace OfflineTallyConnector
 
                 var isCreditNote = (d.section ?? string.Empty).StartsWith("CDN", StringComparison.OrdinalIgnoreCase) && (d.noteType ?? string.Empty).StartsWith("C", StringComparison.OrdinalIgnoreCase);
                 var isDebitNote = (d.section ?? string.Empty).StartsWith("CDN", StringComparison.OrdinalIgnoreCase) && (d.noteType ?? string.Empty).StartsWith("D", StringComparison.OrdinalIgnoreCase);
-                var isSalesNote = string.Equals((d.transactionNature ?? string.Empty).Trim(), "sales", StringComparison.OrdinalIgnoreCase);
-                var voucherType = !string.IsNullOrWhiteSpace(d.voucherType) ? d.voucherType : isCreditNote ? (isSalesNote ? input.creditNoteVoucherType : input.debitNoteVoucherType) : isDebitNote ? (isSalesNote ? input.debitNoteVoucherType : input.creditNoteVoucherType) : input.purchaseVoucherType;
-                if (string.IsNullOrWhiteSpace(voucherType)) voucherType = isCreditNote ? (isSalesNote ? "Credit Note" : "Debit Note") : isDebitNote ? (isSalesNote ? "Debit Note" : "Credit Note") : "Purchase";
                 var natureLower = string.IsNullOrWhiteSpace(d.transactionNature) ? "purchase" : d.transactionNature.Trim().ToLowerInvariant();
                 var isSalesVoucher = natureLower == "sales";
+                var voucherType = !string.IsNullOrWhiteSpace(d.voucherType) ? d.voucherType : isCreditNote ? (isSalesVoucher ? input.creditNoteVoucherType : input.debitNoteVoucherType) : isDebitNote ? (isSalesVoucher ? input.debitNoteVoucherType : input.creditNoteVoucherType) : input.purchaseVoucherType;
+                if (string.IsNullOrWhiteSpace(voucherType)) voucherType = isCreditNote ? (isSalesVoucher ? "Credit Note" : "Debit Note") : isDebitNote ? (isSalesVoucher ? "Debit Note" : "Credit Note") : "Purchase";
                 var isVoucherPlan = (natureLower == "receipt" || natureLower == "payment") && d.accountLines != null && d.accountLines.Count > 0;
                 decimal naturalSign = isSalesVoucher ? -1m : 1m;
                 if (natureLower == "purchase" && (isCreditNote || (voucherType.IndexOf("Debit Note", StringComparison.OrdinalIgnoreCase) >= 0))) naturalSign = -1m;
