@@ -69,8 +69,8 @@ namespace OfflineTallyConnector
         public static List<TallyPurchaseRow> ParseEmbeddedGstr2BPurchases(string ledgerXml, string voucherXml)
         {
             Dictionary<string, Gstr2BLedgerInfo> ledgers = new Dictionary<string, Gstr2BLedgerInfo>(StringComparer.OrdinalIgnoreCase);
-            XmlDocument ledgerLines = LoadTallyDocument(ledgerXml);
-            foreach (XmlNode node in ledgerLines.SelectNodes("//*[local-name()='LEDGER']"))
+            XmlDocument ledgerDoc = LoadTallyDocument(ledgerXml);
+            foreach (XmlNode node in ledgerDoc.SelectNodes("//*[local-name()='LEDGER']"))
             {
                 string name = node.Attributes != null && node.Attributes["NAME"] != null ? node.Attributes["NAME"].Value : FlexibleChildValue(node, "NAME").Trim();
                 if (name.Length == 0) { continue; }
@@ -101,12 +101,12 @@ namespace OfflineTallyConnector
                 Gstr2BLedgerInfo partyLedger = null;
                 if (ledgers.TryGetValue(partyName, out partyLedger) && gstin.Length == 0) { gstin = partyLedger.gstin; }
 
-                XmlNodeList l2 = node.SelectNodes("./*[local-name()='ALLLEDGERENTRIES.LIST']");
+                XmlNodeList ledgerEntries = node.SelectNodes("./*[local-name()='ALLLEDGERENTRIES.LIST']");
                 if (gstin.Length == 0 || partyName.Length == 0)
                 {
-                    foreach (XmlNode l in l2)
+                    foreach (XmlNode entry in ledgerEntries)
                     {
-                        string ledgerName = FlexibleChildValue(l, "LEDGERNAME").Trim();
+                        string ledgerName = FlexibleChildValue(entry, "LEDGERNAME").Trim();
                         Gstr2BLedgerInfo ledger;
                         if (ledgers.TryGetValue(ledgerName, out ledger) && ledger.gstin.Length > 0)
                         {
@@ -122,13 +122,13 @@ namespace OfflineTallyConnector
                 decimal sgst = 0;
                 decimal igst = 0;
                 decimal cess = 0;
-                decimal total = 0;
+                decimal combinedTax = 0;
                 decimal invoiceValue = 0;
                 decimal largestLine = 0;
-                foreach (XmlNode l in l2)
+                foreach (XmlNode entry in ledgerEntries)
                 {
-                    string ledgerName = FlexibleChildValue(l, "LEDGERNAME").Trim();
-                    decimal lineAmount = System.Math.Abs(XmlAmount(FlexibleChildValue(l, "AMOUNT")));
+                    string ledgerName = FlexibleChildValue(entry, "LEDGERNAME").Trim();
+                    decimal lineAmount = System.Math.Abs(XmlAmount(FlexibleChildValue(entry, "AMOUNT")));
                     if (lineAmount > largestLine) { largestLine = lineAmount; }
                     if (string.Equals(ledgerName, partyName, StringComparison.OrdinalIgnoreCase)) { invoiceValue = lineAmount; }
                     Gstr2BLedgerInfo ledger;
@@ -138,10 +138,10 @@ namespace OfflineTallyConnector
                     else if (kind == "SGST") { sgst += lineAmount; }
                     else if (kind == "IGST") { igst += lineAmount; }
                     else if (kind == "CESS") { cess += lineAmount; }
-                    else if (kind == "GST") { total += lineAmount; }
+                    else if (kind == "GST") { combinedTax += lineAmount; }
                 }
 
-                if (cgst + sgst + igst + cess + total == 0)
+                if (cgst + sgst + igst + cess + combinedTax == 0)
                 {
                     foreach (XmlNode item in node.SelectNodes("./*[local-name()='ALLINVENTORYENTRIES.LIST']"))
                     {
@@ -153,7 +153,7 @@ namespace OfflineTallyConnector
                     }
                 }
 
-                decimal totalTax = cgst + sgst + igst + cess + total;
+                decimal totalTax = cgst + sgst + igst + cess + combinedTax;
                 string normalizedType = NormalizeXmlFieldName(voucherType);
                 bool isPurchase = normalizedType.Contains("PURCHASE") || normalizedType.Contains("DEBITNOTE") || normalizedType.Contains("CREDITNOTE");
                 if (!isPurchase && totalTax == 0) { continue; }
@@ -185,8 +185,8 @@ namespace OfflineTallyConnector
         public static List<TallyGstVoucherRow> ParseEmbeddedGstVouchers(string ledgerXml, string voucherXml)
         {
             Dictionary<string, Gstr2BLedgerInfo> ledgers = new Dictionary<string, Gstr2BLedgerInfo>(StringComparer.OrdinalIgnoreCase);
-            XmlDocument ledgerLines = LoadTallyDocument(ledgerXml);
-            foreach (XmlNode node in ledgerLines.SelectNodes("//*[local-name()='LEDGER']"))
+            XmlDocument ledgerDoc = LoadTallyDocument(ledgerXml);
+            foreach (XmlNode node in ledgerDoc.SelectNodes("//*[local-name()='LEDGER']"))
             {
                 string name = node.Attributes != null && node.Attributes["NAME"] != null ? node.Attributes["NAME"].Value : FlexibleChildValue(node, "NAME").Trim();
                 if (name.Length == 0) { continue; }
@@ -217,12 +217,12 @@ namespace OfflineTallyConnector
                 Gstr2BLedgerInfo partyLedger = null;
                 if (ledgers.TryGetValue(partyName, out partyLedger) && gstin.Length == 0) { gstin = partyLedger.gstin; }
 
-                XmlNodeList l2 = node.SelectNodes("./*[local-name()='ALLLEDGERENTRIES.LIST']");
+                XmlNodeList ledgerEntries = node.SelectNodes("./*[local-name()='ALLLEDGERENTRIES.LIST']");
                 if (gstin.Length == 0 || partyName.Length == 0)
                 {
-                    foreach (XmlNode l in l2)
+                    foreach (XmlNode entry in ledgerEntries)
                     {
-                        string ledgerName = FlexibleChildValue(l, "LEDGERNAME").Trim();
+                        string ledgerName = FlexibleChildValue(entry, "LEDGERNAME").Trim();
                         Gstr2BLedgerInfo ledger;
                         if (ledgers.TryGetValue(ledgerName, out ledger) && ledger.gstin.Length > 0)
                         {
@@ -237,18 +237,18 @@ namespace OfflineTallyConnector
                 if (partyLedger == null) { ledgers.TryGetValue(partyName, out partyLedger); }
 
                 decimal largestLine = 0;
-                decimal taxable = 0;
+                decimal partyAmount = 0;
                 decimal cgst = 0;
                 decimal sgst = 0;
                 decimal igst = 0;
                 decimal cess = 0;
                 decimal combinedTax = 0;
-                foreach (XmlNode l in l2)
+                foreach (XmlNode entry in ledgerEntries)
                 {
-                    string ledgerName = FlexibleChildValue(l, "LEDGERNAME").Trim();
-                    decimal lineAmount = XmlAmount(FlexibleChildValue(l, "AMOUNT"));
+                    string ledgerName = FlexibleChildValue(entry, "LEDGERNAME").Trim();
+                    decimal lineAmount = XmlAmount(FlexibleChildValue(entry, "AMOUNT"));
                     if (System.Math.Abs(lineAmount) > System.Math.Abs(largestLine)) { largestLine = lineAmount; }
-                    if (string.Equals(ledgerName, partyName, StringComparison.OrdinalIgnoreCase)) { taxable = lineAmount; }
+                    if (string.Equals(ledgerName, partyName, StringComparison.OrdinalIgnoreCase)) { partyAmount = lineAmount; }
                     Gstr2BLedgerInfo ledger;
                     ledgers.TryGetValue(ledgerName, out ledger);
                     string kind = Gstr2BLedgerKind(ledgerName, ledger);
@@ -258,7 +258,7 @@ namespace OfflineTallyConnector
                     else if (kind == "CESS") { cess += lineAmount; }
                     else if (kind == "GST") { combinedTax += lineAmount; }
                 }
-                if (taxable == 0) { taxable = largestLine; }
+                if (partyAmount == 0) { partyAmount = largestLine; }
 
                 string normalizedType = NormalizeXmlFieldName(voucherType);
                 string normalizedParent = NormalizeXmlFieldName(partyLedger == null ? string.Empty : partyLedger.parent);
@@ -267,10 +267,10 @@ namespace OfflineTallyConnector
                 else if (normalizedType.Contains("SALES") || normalizedType.Contains("SALE")) { direction = "sales"; }
                 else if (normalizedParent.Contains("DEBTOR")) { direction = "sales"; }
                 else if (normalizedParent.Contains("CREDITOR")) { direction = "purchase"; }
-                else { direction = taxable < 0 ? "sales" : "purchase"; }
+                else { direction = partyAmount < 0 ? "sales" : "purchase"; }
 
                 decimal ledgerTaxTotal = cgst + sgst + igst + cess + combinedTax;
-                decimal invoiceValue = direction == "sales" ? -taxable : taxable;
+                decimal invoiceValue = direction == "sales" ? -partyAmount : partyAmount;
                 decimal signedCgst = direction == "sales" ? cgst : -cgst;
                 decimal signedSgst = direction == "sales" ? sgst : -sgst;
                 decimal signedIgst = direction == "sales" ? igst : -igst;
@@ -355,8 +355,8 @@ namespace OfflineTallyConnector
         public static List<Itc01StockRow> BuildItc01StockRows(string stockXml, string ledgerXml, string purchaseXml)
         {
             Dictionary<string, Itc01StockMaster> stocks = new Dictionary<string, Itc01StockMaster>(StringComparer.OrdinalIgnoreCase);
-            XmlDocument stockLines = LoadTallyDocument(stockXml);
-            foreach (XmlNode node in stockLines.SelectNodes("//*[local-name()='STOCKITEM']"))
+            XmlDocument stockDoc = LoadTallyDocument(stockXml);
+            foreach (XmlNode node in stockDoc.SelectNodes("//*[local-name()='STOCKITEM']"))
             {
                 string name = node.Attributes != null && node.Attributes["NAME"] != null ? node.Attributes["NAME"].Value : FlexibleChildValue(node, "NAME").Trim();
                 decimal closingQty = System.Math.Abs(XmlAmount(FlexibleChildValue(node, "CLOSINGBALANCE")));
@@ -372,8 +372,8 @@ namespace OfflineTallyConnector
             }
 
             Dictionary<string, Itc01LedgerMaster> ledgers = new Dictionary<string, Itc01LedgerMaster>(StringComparer.OrdinalIgnoreCase);
-            XmlDocument ledgerLines = LoadTallyDocument(ledgerXml);
-            foreach (XmlNode node in ledgerLines.SelectNodes("//*[local-name()='LEDGER']"))
+            XmlDocument ledgerDoc = LoadTallyDocument(ledgerXml);
+            foreach (XmlNode node in ledgerDoc.SelectNodes("//*[local-name()='LEDGER']"))
             {
                 string name = node.Attributes != null && node.Attributes["NAME"] != null ? node.Attributes["NAME"].Value : FlexibleChildValue(node, "NAME").Trim();
                 if (name.Length == 0) { continue; }
