@@ -31,7 +31,7 @@ namespace OfflineTallyConnector
                 var isSalesVoucher = natureLower == "sales";
                 var voucherType = !string.IsNullOrWhiteSpace(d.voucherType) ? d.voucherType : isCreditNote ? (isSalesVoucher ? input.creditNoteVoucherType : input.debitNoteVoucherType) : isDebitNote ? (isSalesVoucher ? input.debitNoteVoucherType : input.creditNoteVoucherType) : input.purchaseVoucherType;
                 if (string.IsNullOrWhiteSpace(voucherType)) voucherType = isCreditNote ? (isSalesVoucher ? "Credit Note" : "Debit Note") : isDebitNote ? (isSalesVoucher ? "Debit Note" : "Credit Note") : "Purchase";
-                var isVoucherPlan = (natureLower == "receipt" || natureLower == "payment") && d.accountLines != null && d.accountLines.Count > 0;
+                var postsAccountLinesOnly = (natureLower == "receipt" || natureLower == "payment") && d.accountLines != null && d.accountLines.Count > 0;
                 decimal naturalSign = isSalesVoucher ? -1m : 1m;
                 if (natureLower == "purchase" && (isCreditNote || (voucherType.IndexOf("Debit Note", StringComparison.OrdinalIgnoreCase) >= 0))) naturalSign = -1m;
                 else if (natureLower == "purchase" && isDebitNote) naturalSign = 1m;
@@ -43,13 +43,13 @@ namespace OfflineTallyConnector
                     taxLines = new List<GstTaxLine> { new GstTaxLine { rate = rate, taxable = d.taxable, igst = d.igst, cgst = d.cgst, sgst = d.sgst, cess = d.cess } };
                 }
                 decimal docTaxable = 0, docIgst = 0, docCgst = 0, docSgst = 0, docCess = 0;
-                var taxEntries = new StringBuilder();
+                var ledgerEntries = new StringBuilder();
                 var inventoryEntries = new StringBuilder();
                 var hasInventory = d.inventoryItems != null && d.inventoryItems.Count > 0;
                 foreach (var t in taxLines)
                 {
                     docTaxable += t.taxable; docIgst += t.igst; docCgst += t.cgst; docSgst += t.sgst; docCess += t.cess;
-                    if (isVoucherPlan) continue;
+                    if (postsAccountLinesOnly) continue;
                     var rate = t.rate;
                     if (rate == 0 && t.taxable != 0) rate = Math.Round((t.igst + t.cgst + t.sgst) * 100m / t.taxable, 3);
                     var igstRow = t.igst != 0 && t.cgst == 0 && t.sgst == 0 || (t.igst == 0 && d.igst != 0 && d.cgst == 0 && d.sgst == 0);
@@ -61,29 +61,29 @@ namespace OfflineTallyConnector
                     else if (isSalesVoucher) purchaseLedger = "Sales " + RateKey(rate) + "%";
                     else if (rate == 0) purchaseLedger = RequiredLedger(igstRow && !string.IsNullOrWhiteSpace(input.igstExemptLedger) ? input.igstExemptLedger : input.exemptLedger, igstRow ? "IGST exempted purchase ledger" : "Exempted purchase ledger");
                     else purchaseLedger = RequiredMappedLedger(purchaseMap, RateKey(rate), genericPrefix + RateKey(rate) + "% ledger");
-                    if (!hasInventory) taxEntries.Append(GstLedgerEntry(purchaseLedger, -naturalSign * t.taxable, false, string.Empty));
+                    if (!hasInventory) ledgerEntries.Append(GstLedgerEntry(purchaseLedger, -naturalSign * t.taxable, false, string.Empty));
                     if (t.igst != 0)
                     {
                         var ledger = !string.IsNullOrWhiteSpace(t.igstLedger) ? t.igstLedger.Trim() : isSalesVoucher ? "IGST " + RateKey(rate) + "%" : input.percentWise ? RequiredMappedLedger(input.igstLedgers, RateKey(rate), "IGST " + RateKey(rate) + "% ledger") : RequiredLedger(input.igstLedger, "IGST ledger");
-                        taxEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.igst, false, string.Empty));
+                        ledgerEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.igst, false, string.Empty));
                     }
                     if (t.cgst != 0)
                     {
                         var ledger = !string.IsNullOrWhiteSpace(t.cgstLedger) ? t.cgstLedger.Trim() : isSalesVoucher ? "CGST " + RateKey(rate / 2m) + "%" : input.percentWise ? RequiredMappedLedger(input.cgstLedgers, RateKey(rate / 2m), "CGST " + RateKey(rate / 2m) + "% ledger") : RequiredLedger(input.cgstLedger, "CGST ledger");
-                        taxEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.cgst, false, string.Empty));
+                        ledgerEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.cgst, false, string.Empty));
                     }
                     if (t.sgst != 0)
                     {
                         var ledger = !string.IsNullOrWhiteSpace(t.sgstLedger) ? t.sgstLedger.Trim() : isSalesVoucher ? "SGST " + RateKey(rate / 2m) + "%" : input.percentWise ? RequiredMappedLedger(input.sgstLedgers, RateKey(rate / 2m), "SGST " + RateKey(rate / 2m) + "% ledger") : RequiredLedger(input.sgstLedger, "SGST ledger");
-                        taxEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.sgst, false, string.Empty));
+                        ledgerEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.sgst, false, string.Empty));
                     }
                     if (t.cess != 0)
                     {
                         var ledger = !string.IsNullOrWhiteSpace(t.cessLedger) ? t.cessLedger.Trim() : RequiredLedger(input.cessLedger, "Cess ledger");
-                        taxEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.cess, false, string.Empty));
+                        ledgerEntries.Append(GstLedgerEntry(ledger, -naturalSign * t.cess, false, string.Empty));
                     }
                 }
-                if (hasInventory && !isVoucherPlan)
+                if (hasInventory && !postsAccountLinesOnly)
                 {
                     foreach (var item in d.inventoryItems)
                     {
@@ -96,26 +96,26 @@ namespace OfflineTallyConnector
                         inventoryEntries.Append(GstInventoryEntry(item, purchaseLedger, -naturalSign * amount));
                     }
                 }
-                if (isVoucherPlan)
+                if (postsAccountLinesOnly)
                 {
-                    taxEntries.Clear();
+                    ledgerEntries.Clear();
                     foreach (var account in d.accountLines)
                     {
                         if (string.IsNullOrWhiteSpace(account.ledgerName)) continue;
                         var amount = Math.Abs(account.debit) - Math.Abs(account.credit);
                         if (amount == 0m && account.amount != 0m) amount = account.amount;
-                        taxEntries.Append(GstLedgerEntry(account.ledgerName.Trim(), amount, account.ledgerName.Trim().Equals(party, StringComparison.OrdinalIgnoreCase), GstBillAllocations(account.billAllocations, amount)));
+                        ledgerEntries.Append(GstLedgerEntry(account.ledgerName.Trim(), amount, account.ledgerName.Trim().Equals(party, StringComparison.OrdinalIgnoreCase), GstBillAllocations(account.billAllocations, amount)));
                     }
                 }
                 decimal accountingTotal = 0m;
-                if (!isVoucherPlan && d.accountLines != null)
+                if (!postsAccountLinesOnly && d.accountLines != null)
                 {
                     foreach (var account in d.accountLines)
                     {
                         if (string.IsNullOrWhiteSpace(account.ledgerName)) continue;
                         decimal amount = account.amount != 0m ? account.amount : Math.Abs(account.debit) - Math.Abs(account.credit);
                         if (amount == 0m) continue;
-                        taxEntries.Append(GstLedgerEntry(account.ledgerName.Trim(), amount, false, GstBillAllocations(account.billAllocations, amount)));
+                        ledgerEntries.Append(GstLedgerEntry(account.ledgerName.Trim(), amount, false, GstBillAllocations(account.billAllocations, amount)));
                         accountingTotal += -naturalSign * amount;
                     }
                 }
@@ -123,25 +123,24 @@ namespace OfflineTallyConnector
                 var targetTotal = input.useRoundOff && d.invoiceValue != 0 ? Math.Abs(d.invoiceValue) : Math.Abs(balanced + accountingTotal);
                 var differenceFromBalanced = targetTotal - Math.Abs(balanced + accountingTotal);
                 var documentNumber = string.IsNullOrWhiteSpace(d.number) ? "GST-" + tallyDate + "-" + (docIndex + 1).ToString("D5", CultureInfo.InvariantCulture) : d.number.Trim();
-                var voucherNumber = documentNumber;
-                var reference = string.IsNullOrWhiteSpace(d.reference) ? voucherNumber : d.reference.Trim();
+                var reference = string.IsNullOrWhiteSpace(d.reference) ? documentNumber : d.reference.Trim();
                 var billType = string.IsNullOrWhiteSpace(d.billType) ? "New Ref" : d.billType.Trim();
                 var supplierAllocations = "<BILLALLOCATIONS.LIST><NAME>" + X(reference) + "</NAME><BILLTYPE>" + X(billType) + "</BILLTYPE><AMOUNT>" + (naturalSign * targetTotal).ToString("0.00", CultureInfo.InvariantCulture) + "</AMOUNT></BILLALLOCATIONS.LIST>";
-                var supplierEntry = isVoucherPlan ? string.Empty : GstLedgerEntry(party, naturalSign * targetTotal, true, supplierAllocations);
-                if (!isVoucherPlan && input.useRoundOff && Math.Abs(differenceFromBalanced) >= 0.005m) taxEntries.Append(GstLedgerEntry(RequiredLedger(input.roundOffLedger, "Round-off ledger"), -naturalSign * differenceFromBalanced, false, string.Empty));
-                var logicalKey = "galnebex-excel-gst|" + input.company + "|" + natureLower + "|" + tallyDate + "|" + voucherNumber + "|" + d.gstin + "|" + targetTotal.ToString("0.00", CultureInfo.InvariantCulture);
+                var supplierEntry = postsAccountLinesOnly ? string.Empty : GstLedgerEntry(party, naturalSign * targetTotal, true, supplierAllocations);
+                if (!postsAccountLinesOnly && input.useRoundOff && Math.Abs(differenceFromBalanced) >= 0.005m) ledgerEntries.Append(GstLedgerEntry(RequiredLedger(input.roundOffLedger, "Round-off ledger"), -naturalSign * differenceFromBalanced, false, string.Empty));
+                var logicalKey = "galnebex-excel-gst|" + input.company + "|" + natureLower + "|" + tallyDate + "|" + documentNumber + "|" + d.gstin + "|" + targetTotal.ToString("0.00", CultureInfo.InvariantCulture);
                 var guid = StableGuid(logicalKey);
                 var gstin = NormalizeGstin(d.gstin);
                 var stateName = string.IsNullOrWhiteSpace(d.partyState) ? StateFromGstin(gstin) : StateName(d.partyState);
                 var placeOfSupply = StateName(d.placeOfSupply);
                 if (string.IsNullOrWhiteSpace(placeOfSupply)) placeOfSupply = stateName;
-                var hasInventoryForView = hasInventory && !isVoucherPlan;
+                var hasInventoryForView = hasInventory && !postsAccountLinesOnly;
                 var view = hasInventoryForView ? "Invoice Voucher View" : "Accounting Voucher View";
                 sb.Append("<TALLYMESSAGE xmlns:UDF=\"TallyUDF\"><VOUCHER VCHTYPE=\"" + X(voucherType) + "\" ACTION=\"Create\" OBJVIEW=\"" + view + "\">");
                 sb.Append("<OLDAUDITENTRYIDS.LIST TYPE=\"Number\"><OLDAUDITENTRYIDS>-1</OLDAUDITENTRYIDS></OLDAUDITENTRYIDS.LIST>");
                 sb.Append("<REMOTEID>").Append(guid).Append("</REMOTEID><GUID>").Append(guid).Append("</GUID>");
                 sb.Append("<DATE>").Append(tallyDate).Append("</DATE><EFFECTIVEDATE>").Append(tallyDate).Append("</EFFECTIVEDATE><VOUCHERTYPENAME>").Append(X(voucherType)).Append("</VOUCHERTYPENAME>");
-                sb.Append("<REFERENCE>").Append(X(voucherNumber)).Append("</REFERENCE><PARTYNAME>").Append(X(party)).Append("</PARTYNAME><BASICBASEPARTYNAME>").Append(X(party)).Append("</BASICBASEPARTYNAME><PARTYLEDGERNAME>").Append(X(party)).Append("</PARTYLEDGERNAME>");
+                sb.Append("<REFERENCE>").Append(X(documentNumber)).Append("</REFERENCE><PARTYNAME>").Append(X(party)).Append("</PARTYNAME><BASICBASEPARTYNAME>").Append(X(party)).Append("</BASICBASEPARTYNAME><PARTYLEDGERNAME>").Append(X(party)).Append("</PARTYLEDGERNAME>");
                 if (!string.IsNullOrWhiteSpace(d.orderNo)) sb.Append("<BASICORDERREF>").Append(X(d.orderNo)).Append("</BASICORDERREF>");
                 if (!string.IsNullOrWhiteSpace(d.deliveryNoteNo)) sb.Append("<BASICSHIPDOCUMENTNO>").Append(X(d.deliveryNoteNo)).Append("</BASICSHIPDOCUMENTNO>");
                 if (!string.IsNullOrWhiteSpace(d.transport)) sb.Append("<BASICSHIPPEDBY>").Append(X(d.transport)).Append("</BASICSHIPPEDBY>");
@@ -162,7 +161,7 @@ namespace OfflineTallyConnector
                 sb.Append("<CONSIGNEECOUNTRYNAME>").Append(X(country)).Append("</CONSIGNEECOUNTRYNAME><CONSIGNEESTATENAME>").Append(X(placeOfSupply)).Append("</CONSIGNEESTATENAME>");
                 var narration = string.IsNullOrWhiteSpace(d.narration) ? natureLower + " " + documentNumber + (string.IsNullOrWhiteSpace(d.gstin) ? string.Empty : " - " + d.gstin) : d.narration;
                 sb.Append("<PERSISTEDVIEW>").Append(view).Append("</PERSISTEDVIEW><ISINVOICE>").Append(hasInventoryForView ? "Yes" : "No").Append("</ISINVOICE><NARRATION>").Append(X(narration)).Append("</NARRATION>");
-                sb.Append(supplierEntry).Append(inventoryEntries).Append(taxEntries).Append("</VOUCHER></TALLYMESSAGE>");
+                sb.Append(supplierEntry).Append(inventoryEntries).Append(ledgerEntries).Append("</VOUCHER></TALLYMESSAGE>");
             }
             return "<ENVELOPE><HEADER><TALLYREQUEST>Import Data</TALLYREQUEST></HEADER><BODY><IMPORTDATA><REQUESTDESC><REPORTNAME>Vouchers</REPORTNAME><STATICVARIABLES><SVCURRENTCOMPANY>" + X(input.company) + "</SVCURRENTCOMPANY></STATICVARIABLES></REQUESTDESC><REQUESTDATA>" + sb + "</REQUESTDATA></IMPORTDATA></BODY></ENVELOPE>";
         }
