@@ -240,7 +240,7 @@ namespace OfflineTallyConnector
         }
         #endregion
 
-        #region Beyond: gated postings, GST import and helper completions
+        #region Bank, 26AS and GST posting builders
 
         public static string BuildVoucherImport(PostRequest input)
         {
