@@ -247,13 +247,12 @@ namespace OfflineTallyConnector
                     if (!ledgerMaster.TryGetValue(ledgerName, out ledger) || !Clause44IsExpenseLedger(ledger, ledgerMaster)) continue;
                     var value = XmlAmount(FlexibleChildValue(item, "AMOUNT"));
                     if (value == 0m) continue;
-                    var signedValue = value;
                     var entryOverride = FlexibleChildValue(item, "KJHCLSLENTVAL").Trim();
                     if (entryOverride.Length == 0 && allocation != null) entryOverride = FlexibleChildValue(allocation, "KJHCLSLENTVAL").Trim();
-                    Clause44AddAllocation(totals, ledgerName, ledger, signedValue, item, entryOverride, context);
+                    Clause44AddAllocation(totals, ledgerName, ledger, value, item, entryOverride, context);
                     decimal inventoryAmount;
                     inventoryAmounts.TryGetValue(ledgerName, out inventoryAmount);
-                    inventoryAmounts[ledgerName] = inventoryAmount + signedValue;
+                    inventoryAmounts[ledgerName] = inventoryAmount + value;
                 }
 
                 var ledgerNodes = voucher.SelectNodes("./*[local-name()='ALLLEDGERENTRIES.LIST']");
@@ -320,13 +319,13 @@ namespace OfflineTallyConnector
             };
             row.total += value;
 
-            bool isComposition = overrideValue.IndexOf("Regular Taxable", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            bool hasExplicitCategory = overrideValue.IndexOf("Regular Taxable", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 overrideValue.IndexOf("Regular Exempt", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 overrideValue.IndexOf("Unregistered", StringComparison.OrdinalIgnoreCase) >= 0;
             bool ledgerGstApplicable = ledger.gstApplicable.IndexOf("Applicable", StringComparison.OrdinalIgnoreCase) >= 0
                 && ledger.gstApplicable.IndexOf("Not Applicable", StringComparison.OrdinalIgnoreCase) < 0;
 
-            if (overrideValue.IndexOf("Exclude", StringComparison.OrdinalIgnoreCase) >= 0 || (!ledgerGstApplicable && !isComposition))
+            if (overrideValue.IndexOf("Exclude", StringComparison.OrdinalIgnoreCase) >= 0 || (!ledgerGstApplicable && !hasExplicitCategory))
             {
                 detail.category = "Excluded";
                 detail.excluded = value;
