@@ -55,8 +55,8 @@ namespace OfflineTallyConnector
                     }
                     GstDocument document = job.request.documents[job.nextIndex];
                     GstPostRequest single = GstSingleDocumentRequest(job.request, document);
-                    string id = PostingJournal.GstSignature(single);
-                    bool journalHasVoucher = journalHasJob || PostingJournal.Contains(id);
+                    string documentSignature = PostingJournal.GstSignature(single);
+                    bool journalHasVoucher = journalHasJob || PostingJournal.Contains(documentSignature);
                     if (journalHasVoucher)
                     {
                         if (currentVouchers == null)
@@ -102,7 +102,7 @@ namespace OfflineTallyConnector
                         }
                         if (!result.Success)
                             throw new InvalidOperationException(result.Message ?? "The voucher was not confirmed.");
-                        PostingJournal.Append(id, single.company, 1, result.Created);
+                        PostingJournal.Append(documentSignature, single.company, 1, result.Created);
                         if (currentVouchers != null)
                             currentVouchers.Add(TallyXml.GstVoucherProjection(single, document));
                         lock (GstPostingJobLock)
@@ -218,7 +218,7 @@ namespace OfflineTallyConnector
                 if (ledgerGstin.Length > 0 && !byGstin.ContainsKey(ledgerGstin)) byGstin.Add(ledgerGstin, ledger);
             }
 
-            Dictionary<string, SupplierLedger> pending = new Dictionary<string, SupplierLedger>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, SupplierLedger> pendingByGstin = new Dictionary<string, SupplierLedger>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, SupplierLedger> pendingByName = new Dictionary<string, SupplierLedger>(StringComparer.OrdinalIgnoreCase);
             List<SupplierLedger> toCreate = new List<SupplierLedger>();
             foreach (GstDocument document in input.documents)
@@ -226,7 +226,7 @@ namespace OfflineTallyConnector
                 string gstin = TallyXml.NormalizeGstin(document.gstin);
                 string nature = (document.transactionNature ?? string.Empty).Trim().ToLowerInvariant();
                 bool isDebtor = nature == "sales";
-                if (UseExistingGstLedgerByGstin(document, byGstin, pending)) continue;
+                if (UseExistingGstLedgerByGstin(document, byGstin, pendingByGstin)) continue;
                 if (!string.IsNullOrWhiteSpace(document.partyLedgerName)) continue;
                 string key = isDebtor && gstin.Length > 0 ? gstin : (document.tradeName ?? string.Empty).Trim();
                 if (key.Length == 0) key = gstin.Length > 0 ? gstin : "GST Supplier";
@@ -255,7 +255,7 @@ namespace OfflineTallyConnector
                 };
                 toCreate.Add(created);
                 usedNames.Add(candidate);
-                if (gstin.Length > 0) pending[gstin] = created;
+                if (gstin.Length > 0) pendingByGstin[gstin] = created;
                 pendingByName[key] = created;
                 document.partyLedgerName = candidate;
             }
@@ -433,9 +433,9 @@ namespace OfflineTallyConnector
                         }
                         // A one-paisa tolerance absorbs rounding between the portal and
                         // Tally while retaining a strict exact-match rule overall.
-                        const decimal oneRupee = 0.01m;
-                        if (amount > 0 && Math.Abs(amount - result.portalTax) <= oneRupee &&
-                            Math.Abs(amount - result.portalDeposited) <= oneRupee)
+                        const decimal onePaisa = 0.01m;
+                        if (amount > 0 && Math.Abs(amount - result.portalTax) <= onePaisa &&
+                            Math.Abs(amount - result.portalDeposited) <= onePaisa)
                         {
                             selectedAmount = amount;
                             selectedLedger = ledger;
@@ -443,14 +443,13 @@ namespace OfflineTallyConnector
                         }
                     }
                     if (selectedLedger.Length == 0) continue;
-                    bool candidateDateMatch = dateMatch;
-                    if (bestIndex < 0 || (candidateDateMatch && !bestDateMatch))
+                    if (bestIndex < 0 || (dateMatch && !bestDateMatch))
                     {
                         bestIndex = i;
-                        bestDateMatch = candidateDateMatch;
+                        bestDateMatch = dateMatch;
                         bestLedger = selectedLedger;
                         result.tallyTdsAmount = selectedAmount;
-                        if (candidateDateMatch) break;
+                        if (dateMatch) break;
                     }
                 }
                 if (bestIndex >= 0)
