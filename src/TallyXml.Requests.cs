@@ -10,7 +10,7 @@ namespace OfflineTallyConnector
 {
     internal static partial class TallyXml
     {
-        private static NceSnapshotTotals NceBuildSnapshotTotals(List<NceSectionTotal> sections) { NceSnapshotTotals t = new NceSnapshotTotals(); decimal pbt = 0m; foreach (var s in sections) { if (NceIsAsset(s.id)) t.assets += s.amount; else if (NceIsIncome(s.id)) t.income += s.amount; else if (NceIsExpense(s.id)) t.expenses += s.amount; else if (s.id != "unmapped") t.equityAndLiabilities += s.amount; if (s.id == "current-tax" || s.id == "deferred-tax-charge" || s.id == "discontinued-operations") pbt += s.amount; } t.balanceDifference = t.assets - t.equityAndLiabilities; t.profitBeforeTax = t.income - t.expenses + pbt; return t; }
+        private static NceSnapshotTotals NceBuildSnapshotTotals(List<NceSectionTotal> sections) { NceSnapshotTotals t = new NceSnapshotTotals(); decimal taxAndDiscontinuedAddBack = 0m; foreach (var s in sections) { if (NceIsAsset(s.id)) t.assets += s.amount; else if (NceIsIncome(s.id)) t.income += s.amount; else if (NceIsExpense(s.id)) t.expenses += s.amount; else if (s.id != "unmapped") t.equityAndLiabilities += s.amount; if (s.id == "current-tax" || s.id == "deferred-tax-charge" || s.id == "discontinued-operations") taxAndDiscontinuedAddBack += s.amount; } t.balanceDifference = t.assets - t.equityAndLiabilities; t.profitBeforeTax = t.income - t.expenses + taxAndDiscontinuedAddBack; return t; }
         public static string IntercompanyVoucherTypeRequest(string company, string collectionName) { string id = Regex.Replace(collectionName ?? "GalneBexIntercompanyTypes", "[^A-Za-z0-9]", string.Empty); if (id.Length == 0) id = "GalneBexIntercompanyTypes"; return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>" + id + "</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT><SVCURRENTCOMPANY>" + X(company) + "</SVCURRENTCOMPANY></STATICVARIABLES><TDL><TDLMESSAGE><COLLECTION NAME=\"" + id + "\"><TYPE>VoucherType</TYPE><FETCH>Name,Parent</FETCH></COLLECTION></TDLMESSAGE></TDL></DESC></BODY></ENVELOPE>"; }
 
         public static void ValidateIntercompanyPeriod(string fromDate, string toDate) {
@@ -23,7 +23,7 @@ namespace OfflineTallyConnector
 
         public static string IntercompanyVoucherCollectionRequest(string company, string fromDate, string toDate, List<long> voucherIds, bool fullVoucher)
         {
-            string periodFilter = string.Empty, selectionSystem = string.Empty;
+            string selectionFilter = string.Empty, selectionSystem = string.Empty;
             if (voucherIds != null && voucherIds.Count > 0)
             {
                 var clauses = new List<string>();
@@ -32,11 +32,11 @@ namespace OfflineTallyConnector
                     if (id <= 0) throw new InvalidDataException("Invalid voucher ID.");
                     clauses.Add("$MasterId = " + id.ToString(CultureInfo.InvariantCulture));
                 }
-                periodFilter = "<FILTER>GalneBexIntercompanySelected</FILTER>";
+                selectionFilter = "<FILTER>GalneBexIntercompanySelected</FILTER>";
                 selectionSystem = "<SYSTEM TYPE=\"Formula\" NAME=\"GalneBexIntercompanySelected\">" + X(string.Join(" OR ", clauses.ToArray())) + "</SYSTEM>";
             }
             string fetch = fullVoucher ? "*,AllLedgerEntries.*,LedgerEntries.*,InventoryEntries.*,AllInventoryEntries.*,BatchAllocations.*,AccountingAllocations.*,BillAllocations.*,CostCategoryAllocations.*,CostCentreAllocations.*" : "MasterId,Date,VoucherTypeName,VoucherNumber,Reference,Narration,PartyLedgerName,IsCancelled,IsOptional,AllLedgerEntries.LedgerName,AllLedgerEntries.Amount,AllLedgerEntries.IsPartyLedger";
-            return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>GalneBexIntercompanyVouchers</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT><SVCURRENTCOMPANY>" + X(company) + "</SVCURRENTCOMPANY>" + IntercompanyPeriod(fromDate, toDate) + "</STATICVARIABLES><TDL><TDLMESSAGE><COLLECTION NAME=\"GalneBexIntercompanyVouchers\"><TYPE>Voucher</TYPE><FETCH>" + fetch + "</FETCH>" + periodFilter + "</COLLECTION>" + selectionSystem + "</TDLMESSAGE></TDL></DESC></BODY></ENVELOPE>";
+            return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>GalneBexIntercompanyVouchers</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT><SVCURRENTCOMPANY>" + X(company) + "</SVCURRENTCOMPANY>" + IntercompanyPeriod(fromDate, toDate) + "</STATICVARIABLES><TDL><TDLMESSAGE><COLLECTION NAME=\"GalneBexIntercompanyVouchers\"><TYPE>Voucher</TYPE><FETCH>" + fetch + "</FETCH>" + selectionFilter + "</COLLECTION>" + selectionSystem + "</TDLMESSAGE></TDL></DESC></BODY></ENVELOPE>";
         }
 
         public static string AutoLedgerListRequest(string company) { return "<ENVELOPE><HEADER><VERSION>1</VERSION><TALLYREQUEST>Export</TALLYREQUEST><TYPE>Collection</TYPE><ID>GalneBexAutoLedgerCollection</ID></HEADER><BODY><DESC><STATICVARIABLES><SVEXPORTFORMAT>$$SysName:XML</SVEXPORTFORMAT><SVCURRENTCOMPANY>" + X(company) + "</SVCURRENTCOMPANY></STATICVARIABLES><TDL><TDLMESSAGE><COLLECTION NAME=\"GalneBexAutoLedgerCollection\"><TYPE>Ledger</TYPE><FETCH>Name,Parent</FETCH></COLLECTION></TDLMESSAGE></TDL></DESC></BODY></ENVELOPE>"; }
