@@ -87,22 +87,22 @@ namespace OfflineTallyConnector
                 var postedVouchers = 0;
                 int createdVouchers = 0, alteredVouchers = 0;
                 int processedVouchers = 0;
-                var replacementReadyRecords = new List<BusyPostingRecord>();
+                var verifiedRecords = new List<BusyPostingRecord>();
                 foreach (var record in voucherRecords)
                 {
-                    var replacementReadyXml = ApplyBusyUnitMappings(record.xml, unitMappings);
+                    var mappedXml = ApplyBusyUnitMappings(record.xml, unitMappings);
                     try
                     {
-                        ValidateBusyVoucherMasterReferences(replacementReadyXml, existing);
-                        replacementReadyRecords.Add(record);
+                        ValidateBusyVoucherMasterReferences(mappedXml, existing);
+                        verifiedRecords.Add(record);
                     }
                     catch (Exception exception)
                     {
                         AddBusyPostingError(posting, "posting_vouchers", "Voucher", record.name, CleanError(exception), "skipped");
                     }
                 }
-                var batches = BuildBusyPostingBatches(replacementReadyRecords, 100, 750000);
-                processedVouchers = voucherRecords.Count - replacementReadyRecords.Count;
+                var batches = BuildBusyPostingBatches(verifiedRecords, 100, 750000);
+                processedVouchers = voucherRecords.Count - verifiedRecords.Count;
                 for (var batchIndex = 0; batchIndex < batches.Count; batchIndex++)
                 {
                     var batch = batches[batchIndex];
@@ -222,8 +222,7 @@ namespace OfflineTallyConnector
                 {
                     foreach (var master in records)
                     {
-                        var originalMasterName = master.name;
-                        var masterName = BusyMappedMasterName(master.type, originalMasterName, unitMappings);
+                        var masterName = BusyMappedMasterName(master.type, master.name, unitMappings);
                         HashSet<string> names;
                         if (!existing.TryGetValue(master.type, out names)) { names = new HashSet<string>(StringComparer.OrdinalIgnoreCase); existing[master.type] = names; }
                         names.Add(masterName);
@@ -313,12 +312,12 @@ namespace OfflineTallyConnector
             var unresolved = 0;
             foreach (var identity in plan.missing)
             {
-                var replacementName = BusyMappedMasterName(identity.type, identity.name, unitMappings);
+                var mappedName = BusyMappedMasterName(identity.type, identity.name, unitMappings);
                 HashSet<string> names;
-                if (existing.TryGetValue(identity.type, out names) && names.Contains(replacementName)) continue;
+                if (existing.TryGetValue(identity.type, out names) && names.Contains(mappedName)) continue;
                 unresolved++;
-                if (BusyPostingErrorExists(posting, BusyMasterDisplayType(identity.type), replacementName)) continue;
-                AddBusyPostingError(posting, "verifying_masters", BusyMasterDisplayType(identity.type), replacementName,
+                if (BusyPostingErrorExists(posting, BusyMasterDisplayType(identity.type), mappedName)) continue;
+                AddBusyPostingError(posting, "verifying_masters", BusyMasterDisplayType(identity.type), mappedName,
                     "Tally did not confirm this required master. Dependent vouchers will be skipped; unrelated vouchers will continue.", "skipped");
             }
             return unresolved;
@@ -477,9 +476,9 @@ namespace OfflineTallyConnector
             badUnit = string.Empty;
             var text = message ?? string.Empty;
             if (text.IndexOf("unit", StringComparison.OrdinalIgnoreCase) < 0) return false;
-            var pattern = System.Text.RegularExpressions.Regex.Match(text, @"unit(?:\s+of\s+measure)?\s*['""]([^'""]+)['""]",
+            var match = System.Text.RegularExpressions.Regex.Match(text, @"unit(?:\s+of\s+measure)?\s*['""]([^'""]+)['""]",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1));
-            if (pattern.Success) badUnit = pattern.Groups[1].Value.Trim();
+            if (match.Success) badUnit = match.Groups[1].Value.Trim();
             if (badUnit.Length == 0)
             {
                 var document = new System.Xml.XmlDocument();
